@@ -313,7 +313,7 @@ namespace Ixtelin.WoWAddOnSyncing
     	                    WoWSyncFileStorage storage;
     	                    if (!nagaSettingsList.SettingData.ContainsKey(relativePath))
     	                    {
-    	                        storage = new WoWSyncFileStorage();
+    	                        storage = new WoWSyncFileStorage(relativePath);
     	                        storage.version = new WoWSyncVersion(0, 0, 0, 1);
     	                        storage.type = WoWSyncFileStorageType.WoWFileStorageType_Plain;
     	                        storage.relativePath = relativePath;

@@ -3,7 +3,6 @@ namespace Ixtelin.WoWAddOnSyncing {
     using System.Collections.Generic;
     using System.Runtime.Serialization;
     using Ixtelin.Emily.Common;
-    using Ixtelin.RzWoWAddOnWatcher;
 
     [DataContract(Name = "OrbweaverSettings", Namespace = "")]
     public class OrbweaverSettings : IxtelinStorable

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using Ixtelin.Emily.Core;
 using Ixtelin.Storage;
 using System.Security.Cryptography;
 using System.IO;
@@ -11,9 +10,7 @@ using System.Runtime.Serialization.Json;
 
 using Ixtelin.Emily.Common;
 using Ixtelin.Emily.UISDK;
-using UISDK_Common;
 using Ixtelin.WoWAddOnSyncing.Properties;
-using Emily_TPUtility;
 using Ionic.Zip;
 
 namespace Ixtelin.WoWAddOnSyncing

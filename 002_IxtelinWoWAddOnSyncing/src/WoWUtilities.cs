@@ -16,6 +16,7 @@ namespace Ixtelin.WoWAddOnSyncing
 		private static string kWoWAddOnSubPath = @"Interface\AddOns\";
 		private static string kWoWOrbweaverAddOnPrefix = @"IxtelinOrbweaver";
 		private static string kWoWOrbweaverAddOnDeviceLoader = @"IxtelinOrbweaver_Loader";
+		private static string kWoWNagaAddOnPrefix = @"Naga";
 		public static string kWoWAccountSubPath = @"WTF\Account\";
 
 		/// <summary>
@@ -108,6 +109,25 @@ namespace Ixtelin.WoWAddOnSyncing
 			}
 		}
 
+		public static bool isWoWNagaAddOnInstalled
+		{
+			get
+			{
+				bool result = false;
+
+				try
+				{
+					result = ( "" != GetWoWNagaAddOnInstallPath() );
+				}
+				catch ( Exception e )
+				{
+					_logger.Debug("{0}: {1}", System.Reflection.MethodBase.GetCurrentMethod().Name, e);
+				}
+
+				return result;
+			}
+		}
+
 		/// <summary>
 		/// Returns "" rather than a path when the game is not installed or the AddOns folder does
 		/// not exist, so callers test for "" and not null.
@@ -134,6 +154,20 @@ namespace Ixtelin.WoWAddOnSyncing
 				// When the AddOns folder is missing this combines from "", giving a relative
 				// folder name that the Exists check then tests.
 				addOnInstallPath = Path.Combine(GetWoWAddOnInstallPath(), kWoWOrbweaverAddOnPrefix);
+				if ( !Directory.Exists( addOnInstallPath ) )
+				{
+					addOnInstallPath = "";
+				}
+			}
+			return addOnInstallPath;
+		}
+
+		public static string GetWoWNagaAddOnInstallPath()
+		{
+			string addOnInstallPath	= "";
+			if ( isWoWInstalled )
+			{
+				addOnInstallPath = Path.Combine(GetWoWAddOnInstallPath(), kWoWNagaAddOnPrefix);
 				if ( !Directory.Exists( addOnInstallPath ) )
 				{
 					addOnInstallPath = "";

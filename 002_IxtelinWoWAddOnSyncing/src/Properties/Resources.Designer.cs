@@ -9,7 +9,7 @@ namespace Ixtelin.WoWAddOnSyncing.Properties {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class Resources {
+    internal partial class Resources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
@@ -66,7 +66,7 @@ namespace Ixtelin.WoWAddOnSyncing.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Orbweaver.
+        ///   Looks up a localized string similar to 1.
         /// </summary>
         internal static string kOrbweaverDevice {
             get {
@@ -93,7 +93,7 @@ namespace Ixtelin.WoWAddOnSyncing.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Tartarus.
+        ///   Looks up a localized string similar to 2.
         /// </summary>
         internal static string kTartarusDevice {
             get {
@@ -138,7 +138,7 @@ namespace Ixtelin.WoWAddOnSyncing.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to %APPDATA%\Ixtelin\WoW Orbweaver Add-On Settings\WoWOrbweaverAddOnSettings.xml.
+        ///   Looks up a localized string similar to IxtelinOrbweaver.lua, IxtelinOrbweaver_Loader.lua.
         /// </summary>
         internal static string kWoWOrbweaverAddOnSettingsFilename {
             get {
@@ -147,7 +147,7 @@ namespace Ixtelin.WoWAddOnSyncing.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {0}\Synapse\Storage\Project\WoWSync\WoWOrbweaverAddOnSettings.xml.
+        ///   Looks up a localized string similar to IxtelinOrbweaver.lua.
         /// </summary>
         internal static string kWoWOrbweaverAddOnSettingsFilenameNew {
             get {
@@ -156,7 +156,7 @@ namespace Ixtelin.WoWAddOnSyncing.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to %ALLUSERSPROFILE%\Ixtelin\WoW Orbweaver Add-On Settings\WoWOrbweaverAddOnSettings.xml.
+        ///   Looks up a localized string similar to IxtelinKeypad.lua.
         /// </summary>
         internal static string kWoWOrbweaverAddOnSettingsFilenameOld {
             get {

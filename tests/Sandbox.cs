@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Threading;
+using Ixtelin.Emily.UISDK;
+using Ixtelin.Storage;
+using Ixtelin.WoWAddOnSyncing;
+using Ixtelin.WoWAddOnSyncing.Properties;
+using Xunit;
+
+namespace Ixtelin.WoWAddOnSyncing.Tests
+{
+	// The storage root, MainStorage, the work list and the chosen device are static: one collection.
+	[CollectionDefinition("module", DisableParallelization = true)]
+	public class ModuleCollection
+	{
+	}
+
+	class HostController : IModuleController
+	{
+	}
+
+	/// <summary>
+	/// A temporary game folder and storage root, with the four Orbweaver settings files, and the
+	/// module started and signed in as the host does it.
+	/// </summary>
+	sealed class Sandbox : IDisposable
+	{
+		public const string Account = "ACCT";
+		public readonly string Root = Path.Combine(Path.GetTempPath(), "wowsync-" + Guid.NewGuid().ToString("N"));
+		public WoWSyncModule Module;
+
+		public string Game { get { return Path.Combine(Root, "game"); } }
+		public string SavedVariables { get { return Path.Combine(Game, WoWUtilities.kWoWAccountSubPath, Account, "SavedVariables"); } }
+		public string AddOns { get { return Path.Combine(Game, @"Interface\AddOns\"); } }
+		public string Settings { get { return WoWSyncAddOnOrbweaver.WoWSyncSpec.FolderName; } }
+
+		public Sandbox(bool withSettings = true)
+		{
+			Environment.SetEnvironmentVariable(StorageSpecification.RootVariable, Path.Combine(Root, "store"));
+			Directory.CreateDirectory(SavedVariables);
+			Directory.CreateDirectory(AddOns);
+			if (withSettings)
+			{
+				Set(Resources.kWoWInstallationLocation, Game);
+				Set(Resources.kShouldSaveWoWOrbweaverAddOnSettings, "1");
+				Set(Resources.kAllowWoWOrbweaverAddOnUpdates, "1");
+				Set(Resources.kAccounts, Account);
+			}
+		}
+
+		public void Set(string key, string value)
+		{
+			Directory.CreateDirectory(Settings);
+			File.WriteAllText(Path.Combine(Settings, key), value);
+		}
+
+		public WoWSyncModule Start(bool login = true)
+		{
+			Module = new WoWSyncModule();
+			Module.Init(new HostController(), new ModuleInfo { DLLLoadPath = typeof(WoWSyncModule).Assembly.Location });
+			if (login)
+			{
+				MainStorage.Instance.Login(new IxtelinUser());
+			}
+			return Module;
+		}
+
+		public static bool Eventually(Func<bool> condition, int milliseconds = 15000)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+			while (!condition())
+			{
+				if (DateTime.Now > end)
+				{
+					return false;
+				}
+				Thread.Sleep(50);
+			}
+			return true;
+		}
+
+		public void Dispose()
+		{
+			if (null != MainStorage.Instance.CurrentUser)
+			{
+				MainStorage.Instance.Logout();
+			}
+			if (null != Module)
+			{
+				Module.Shutdown();
+			}
+			try
+			{
+				Directory.Delete(Root, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+	}
+}
