@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using Ionic.Zip;
 using Ixtelin.Emily.UISDK;
 using Ixtelin.Storage;
 using Ixtelin.WoWAddOnSyncing;
@@ -48,10 +49,37 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 			}
 		}
 
-		public void Set(string key, string value)
+		public void Set(string key, string value, string folder = null)
 		{
-			Directory.CreateDirectory(Settings);
-			File.WriteAllText(Path.Combine(Settings, key), value);
+			folder = folder ?? Settings;
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, key), value);
+		}
+
+		public string Saved(string name)
+		{
+			return Path.Combine(SavedVariables, name);
+		}
+
+		public static string Read(string path)
+		{
+			return File.Exists(path) ? File.ReadAllText(path) : null;
+		}
+
+		/// <summary>
+		/// A zip holding addOn/addOn.toc in the ProductUpdates folder of the project, registered
+		/// under name in the work list.
+		/// </summary>
+		public void AddUpdate(string name, Storage_Project project, string addOn)
+		{
+			string folder = new StorageSpecification { Project = project, ProjectFolder = "ProductUpdates" }.FolderName;
+			Directory.CreateDirectory(folder);
+			using (ZipFile zip = new ZipFile())
+			{
+				zip.AddEntry(addOn + "/" + addOn + ".toc", "## Title: " + addOn);
+				zip.Save(Path.Combine(folder, addOn + ".zip"));
+			}
+			UpdaterWorkList.Current.Add(new IxtelinUpdate { Name = name, FileName = addOn + ".zip" });
 		}
 
 		public WoWSyncModule Start(bool login = true)
@@ -68,7 +96,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 		public static bool Eventually(Func<bool> condition, int milliseconds = 15000)
 		{
 			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-			while (!condition())
+			while (!Try(condition))
 			{
 				if (DateTime.Now > end)
 				{
@@ -77,6 +105,19 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				Thread.Sleep(50);
 			}
 			return true;
+		}
+
+		static bool Try(Func<bool> condition)
+		{
+			try
+			{
+				return condition();
+			}
+			catch (Exception)
+			{
+				// A storage file read while the module writes it.
+				return false;
+			}
 		}
 
 		public void Dispose()

@@ -39,6 +39,8 @@ namespace Ixtelin.WoWAddOnSyncing
 		private bool userIsLoggedIn = false;
 		private FileSystemWatcher userSettingsWatcher = null;
 		private WoWSyncAddOnOrbweaver orbweaverSync = null;
+		private WoWSyncAddOnNaga nagaSync = null;
+		private FileSystemWatcher addOnsFolderWatcher = null;
 
 		public override void Init(IModuleController controller, ModuleInfo moduleInfo)
 		{
@@ -296,13 +298,15 @@ namespace Ixtelin.WoWAddOnSyncing
 		/// <summary>
 		/// The sync runs only when the game is installed, an account folder exists, saving is
 		/// enabled and the first account entry is not empty. Otherwise any existing sync stops
-		/// watching.
+		/// watching. The Naga sync runs beside it when the game is installed, Naga saving is enabled
+		/// and a Naga account is named.
 		/// </summary>
 		private void DoCheckUserSettings()
 		{
 			try
 			{
 				bool userWantsToManageWoWAddOn = false;
+				bool userWantsToManageNagaAddOn = false;
 
 				if (WoWUtilities.isWoWInstalled)
 				{
@@ -331,8 +335,21 @@ namespace Ixtelin.WoWAddOnSyncing
 								_logger.Debug("{0}: Begin watching for changes to settings", System.Reflection.MethodBase.GetCurrentMethod().Name);
 								orbweaverSync.startWatching();
 
+								// Deleting the add-on folder triggers a check, which installs it again.
+								if (null == addOnsFolderWatcher && "" != WoWUtilities.GetWoWAddOnInstallPath())
+								{
+									addOnsFolderWatcher = WoWSyncAddOnOrbweaver.WatchFolder(WoWUtilities.GetWoWAddOnInstallPath(), "", OnWoWAddOnsFolderChanged, OnWoWAddOnsFolderRenamed, false);
+								}
+								if (null != addOnsFolderWatcher)
+								{
+									addOnsFolderWatcher.EnableRaisingEvents = userIsLoggedIn;
+								}
+
 								_logger.Debug("{0}: Check for WoW AddOn Updates", System.Reflection.MethodBase.GetCurrentMethod().Name);
 								orbweaverSync.UpdateOrbweaverAddOn();
+
+								_logger.Debug("{0}: Transfer old keypad settings", System.Reflection.MethodBase.GetCurrentMethod().Name);
+								orbweaverSync.TransferKeypadSettings(WoWSyncAddOnOrbweaver.WoWAccountList[0]);
 
 								_logger.Debug("{0}: Check for updated settings", System.Reflection.MethodBase.GetCurrentMethod().Name);
 								orbweaverSync.checkForUpdatedSettings();
@@ -345,6 +362,18 @@ namespace Ixtelin.WoWAddOnSyncing
 							}
 						}
 					}
+
+					if (WoWSyncAddOnNaga.ShouldSaveNagaSettings && 0 < WoWSyncAddOnNaga.WoWAccountList.Length && "" != WoWSyncAddOnNaga.WoWAccountList[0])
+					{
+						if (null == nagaSync)
+						{
+							nagaSync = new WoWSyncAddOnNaga(_controller, _moduleInfo);
+						}
+						nagaSync.startWatching();
+						nagaSync.UpdateNagaAddOn();
+						nagaSync.checkForUpdatedSettings();
+						userWantsToManageNagaAddOn = true;
+					}
 				}
 				if (!userWantsToManageWoWAddOn)
 				{
@@ -354,6 +383,10 @@ namespace Ixtelin.WoWAddOnSyncing
 					{
 						orbweaverSync.stopWatching();
 					}
+				}
+				if (!userWantsToManageNagaAddOn && null != nagaSync)
+				{
+					nagaSync.stopWatching();
 				}
 			}
 			catch ( Exception e )
@@ -431,6 +464,15 @@ namespace Ixtelin.WoWAddOnSyncing
 				orbweaverSync.stopWatching();
 				// Dropped so the next login builds a fresh sync for the new user.
 				orbweaverSync = null;
+			}
+			if (null != nagaSync)
+			{
+				nagaSync.stopWatching();
+				nagaSync = null;
+			}
+			if (null != addOnsFolderWatcher)
+			{
+				addOnsFolderWatcher.EnableRaisingEvents = false;
 			}
 		}
 	}
