@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -21,6 +22,101 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				shutdown.Start();
 				Assert.True(shutdown.Join(10000), "Shutdown did not join the module thread");
 				box.Module = null;
+			}
+		}
+
+		[Fact]
+		public void TheActiveKeypadIsWrittenIntoBothDeviceLoaderFiles()
+		{
+			using (Sandbox box = new Sandbox())
+			{
+				string loader = Path.Combine(box.AddOns, "IxtelinOrbweaver_Loader", Resources.kWowSyncOrbweaverDeviceLoader);
+				string account = box.Saved(Resources.kWowSyncOrbweaverDeviceLoader);
+				Directory.CreateDirectory(Path.GetDirectoryName(loader));
+				File.WriteAllText(loader, "x = 1\nDeviceActive = 0\n");
+				File.WriteAllText(account, "DeviceActive = 0\n");
+				uint orbweaver = Convert.ToUInt32(Resources.kOrbweaverPid);
+				uint tartarus = Convert.ToUInt32(Resources.kTartarusPid);
+				Func<string, bool> both = device => "x = 1\nDeviceActive = " + device + "\n" == Sandbox.Read(loader) && "DeviceActive = " + device + "\n" == Sandbox.Read(account);
+
+				WoWSyncModule module = box.Start(false);
+				// The chosen device is static: start from the Orbweaver.
+				module.DeviceAdded(0, orbweaver, 0);
+				module.DeviceRemoved(0, orbweaver, 0);
+				MainStorage.Instance.Login(new IxtelinUser());
+				Assert.True(Sandbox.Eventually(() => both("1")), "Orbweaver at sign-in");
+				module.DeviceAdded(0, tartarus, 0);
+				Assert.True(Sandbox.Eventually(() => both("2")), "Tartarus alone");
+				module.DeviceAdded(0, orbweaver, 0);
+				module.DeviceAdded(0, 99, 0);
+				Assert.True(Sandbox.Eventually(() => both("1")), "the Orbweaver wins");
+				module.DeviceRemoved(0, orbweaver, 0);
+				Assert.True(both("2"), "Tartarus left");
+				module.DeviceRemoved(0, tartarus, 0);
+				Assert.True(both("2"), "removing the last keeps the last value");
+			}
+		}
+
+		[Fact]
+		public void TheCheckWaitsForAllFourSettingsFilesAndLogoutStopsTheSync()
+		{
+			using (Sandbox box = new Sandbox())
+			{
+				string allow = Path.Combine(box.Settings, Resources.kAllowWoWOrbweaverAddOnUpdates);
+				File.Delete(allow);
+				string local = box.Saved(Resources.kWoWOrbweaverAddOnSettingsFilenameNew);
+				File.WriteAllText(local, "a = 1");
+				box.Start();
+				Thread.Sleep(1000);
+				Assert.False(File.Exists(local + ".ver"), "synced with a settings file missing");
+				// A change in the settings folder starts the check.
+				File.WriteAllText(allow, "1");
+				Assert.True(Sandbox.Eventually(() => File.Exists(local + ".ver")), "not synced");
+				Thread.Sleep(1000);
+				MainStorage.Instance.Logout();
+				File.WriteAllText(local, "a = 2");
+				Thread.Sleep(1000);
+				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
+			}
+		}
+
+		[Fact]
+		public void WithNoAccountNamedTheSyncStopsWatching()
+		{
+			using (Sandbox box = new Sandbox())
+			{
+				string local = box.Saved(Resources.kWoWOrbweaverAddOnSettingsFilenameNew);
+				File.WriteAllText(local, "a = 1");
+				box.Start();
+				Assert.True(Sandbox.Eventually(() => File.Exists(local + ".ver")), "not synced");
+				Thread.Sleep(1000);
+				box.Set(Resources.kAccounts, "");
+				Thread.Sleep(1000);
+				File.WriteAllText(local, "a = 2");
+				Thread.Sleep(1000);
+				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
+			}
+		}
+
+		[Fact]
+		public void OrbweaverSettingsAreUploadedBumpedOnChangeAndRestoredWhenDeleted()
+		{
+			using (Sandbox box = new Sandbox())
+			{
+				string local = box.Saved(Resources.kWoWOrbweaverAddOnSettingsFilenameNew);
+				File.WriteAllText(local, "a = 1");
+				box.Start();
+				string key = WoWUtilities.GetRelativePath(local);
+				Func<string, bool> cloud = data => data == Encoding.UTF8.GetString(OrbweaverSettings.LoadLatest()[key].data) && OrbweaverSettings.LoadLatest()[key].version.ToString() == Sandbox.Read(local + ".ver");
+				Assert.True(Sandbox.Eventually(() => cloud("a = 1")), "not uploaded");
+				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
+				// The check replaces the watchers after the upload.
+				Thread.Sleep(1000);
+				File.WriteAllText(local, "a = 2");
+				Assert.True(Sandbox.Eventually(() => cloud("a = 2")), "change not uploaded");
+				Assert.NotEqual("0.0.0.0", Sandbox.Read(local + ".ver"));
+				File.Delete(local);
+				Assert.True(Sandbox.Eventually(() => "a = 2" == Sandbox.Read(local)), "not restored");
 			}
 		}
 

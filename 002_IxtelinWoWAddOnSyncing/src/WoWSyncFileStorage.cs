@@ -111,9 +111,9 @@ namespace Ixtelin.WoWAddOnSyncing
 			{
 				settingsFile.CopyTo(gzip);
 				// Closing the gzip stream flushes the gzip trailer into temp; ToArray before this
-				// would return incomplete output.
+				// would return incomplete output. It closes temp too, so temp's position can no
+				// longer be set, but ToArray still works.
 				gzip.Close();
-				temp.Position = 0;
 				data = temp.ToArray();
 				result = true;
 			}
