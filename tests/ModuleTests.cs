@@ -110,7 +110,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				Func<string, bool> cloud = data => data == Encoding.UTF8.GetString(OrbweaverSettings.LoadLatest()[key].data) && OrbweaverSettings.LoadLatest()[key].version.ToString() == Sandbox.Read(local + ".ver");
 				Assert.True(Sandbox.Eventually(() => cloud("a = 1")), "not uploaded");
 				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
-				// The check replaces the watchers after the upload.
+				// The check goes on after the upload and replaces the watchers.
 				Thread.Sleep(1000);
 				File.WriteAllText(local, "a = 2");
 				Assert.True(Sandbox.Eventually(() => cloud("a = 2")), "change not uploaded");
@@ -129,6 +129,8 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				box.Start();
 				string addOn = Path.Combine(box.AddOns, "IxtelinOrbweaver");
 				Assert.True(Sandbox.Eventually(() => File.Exists(Path.Combine(addOn, "IxtelinOrbweaver.toc"))), "not installed");
+				// The check goes on after the install, and a change during a check starts none.
+				Thread.Sleep(1000);
 				Directory.Delete(addOn, true);
 				Assert.True(Sandbox.Eventually(() => File.Exists(Path.Combine(addOn, "IxtelinOrbweaver.toc"))), "not installed again");
 			}
@@ -163,7 +165,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				box.Start();
 				string key = WoWUtilities.GetRelativePath(local);
 				Assert.True(Sandbox.Eventually(() => "naga = 1" == Encoding.UTF8.GetString(NagaSettings.LoadLatest()[key].data)), "not uploaded");
-				// The check replaces the watchers after the upload.
+				// The check goes on after the upload and replaces the watchers.
 				Thread.Sleep(1000);
 				File.Delete(local);
 				Assert.True(Sandbox.Eventually(() => "naga = 1" == Sandbox.Read(local)), "not written back");
