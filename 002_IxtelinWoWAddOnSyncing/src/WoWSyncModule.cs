@@ -336,9 +336,10 @@ namespace Ixtelin.WoWAddOnSyncing
 								orbweaverSync.startWatching();
 
 								// Deleting the add-on folder triggers a check, which installs it again.
-								if (null == addOnsFolderWatcher && "" != WoWUtilities.GetWoWAddOnInstallPath())
+								string addOnsPath = WoWUtilities.GetWoWAddOnInstallPath();
+								if (null == addOnsFolderWatcher && "" != addOnsPath)
 								{
-									addOnsFolderWatcher = WoWSyncAddOnOrbweaver.WatchFolder(WoWUtilities.GetWoWAddOnInstallPath(), "", OnWoWAddOnsFolderChanged, OnWoWAddOnsFolderRenamed, false);
+									addOnsFolderWatcher = WoWSyncAddOnOrbweaver.WatchFolder(addOnsPath, "", OnWoWAddOnsFolderChanged, OnWoWAddOnsFolderRenamed, false);
 								}
 								if (null != addOnsFolderWatcher)
 								{
