@@ -128,11 +128,17 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				box.AddUpdate("Orbweaver WoW AddOn", Storage_Project.ProjectNone, "IxtelinOrbweaver");
 				box.Start();
 				string addOn = Path.Combine(box.AddOns, "IxtelinOrbweaver");
-				Assert.True(Sandbox.Eventually(() => File.Exists(Path.Combine(addOn, "IxtelinOrbweaver.toc"))), "not installed");
-				// The check goes on after the install, and a change during a check starts none.
-				Thread.Sleep(1000);
+				string toc = Path.Combine(addOn, "IxtelinOrbweaver.toc");
+				Assert.True(Sandbox.Eventually(() => File.Exists(toc)), "not installed");
 				Directory.Delete(addOn, true);
-				Assert.True(Sandbox.Eventually(() => File.Exists(Path.Combine(addOn, "IxtelinOrbweaver.toc"))), "not installed again");
+				// The check goes on after the install, and a deletion during a check starts none:
+				// delete again until one comes after it.
+				for (int i = 0; i < 5 && !Sandbox.Eventually(() => File.Exists(toc), 3000); i++)
+				{
+					Directory.CreateDirectory(addOn);
+					Directory.Delete(addOn, true);
+				}
+				Assert.True(File.Exists(toc), "not installed again");
 			}
 		}
 
