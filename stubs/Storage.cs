@@ -98,17 +98,23 @@ namespace Ixtelin.Storage
 
 	/// <summary>
 	/// An object kept in storage as a file in its specification's folder, written with
-	/// DataContractSerializer.
+	/// DataContractSerializer. One save or load at a time, as the host's storage service does it:
+	/// under Mono a write that meets an open reader fails and leaves the file empty.
 	/// </summary>
 	[DataContract]
 	public class IxtelinStorable
 	{
+		private static readonly object fileLock = new object();
+
 		public void SaveStorage(StorageSpecification spec, string settingName)
 		{
 			Directory.CreateDirectory(spec.FolderName);
-			using (FileStream stream = File.Create(Path.Combine(spec.FolderName, settingName)))
+			lock (fileLock)
 			{
-				new DataContractSerializer(GetType()).WriteObject(stream, this);
+				using (FileStream stream = File.Create(Path.Combine(spec.FolderName, settingName)))
+				{
+					new DataContractSerializer(GetType()).WriteObject(stream, this);
+				}
 			}
 		}
 
@@ -118,13 +124,16 @@ namespace Ixtelin.Storage
 		public static object LoadObject(Type type, StorageSpecification spec, string settingName)
 		{
 			string path = Path.Combine(spec.FolderName, settingName);
-			if (!File.Exists(path))
+			lock (fileLock)
 			{
-				return null;
-			}
-			using (FileStream stream = File.OpenRead(path))
-			{
-				return new DataContractSerializer(type).ReadObject(stream);
+				if (!File.Exists(path))
+				{
+					return null;
+				}
+				using (FileStream stream = File.OpenRead(path))
+				{
+					return new DataContractSerializer(type).ReadObject(stream);
+				}
 			}
 		}
 	}

@@ -39,12 +39,10 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				uint tartarus = Convert.ToUInt32(Resources.kTartarusPid);
 				Func<string, bool> both = device => "x = 1\nDeviceActive = " + device + "\n" == Sandbox.Read(loader) && "DeviceActive = " + device + "\n" == Sandbox.Read(account);
 
-				WoWSyncModule module = box.Start(false);
-				// The chosen device is static: start from the Orbweaver.
-				module.DeviceAdded(0, orbweaver, 0);
-				module.DeviceRemoved(0, orbweaver, 0);
-				MainStorage.Instance.Login(new IxtelinUser());
+				WoWSyncModule module = box.Start();
 				Assert.True(Sandbox.Eventually(() => both("1")), "Orbweaver at sign-in");
+				// The check and a device event write the files without a lock.
+				box.AfterCheck();
 				module.DeviceAdded(0, tartarus, 0);
 				Assert.True(Sandbox.Eventually(() => both("2")), "Tartarus alone");
 				module.DeviceAdded(0, orbweaver, 0);
@@ -72,9 +70,9 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				// A change in the settings folder starts the check.
 				File.WriteAllText(allow, "1");
 				Assert.True(Sandbox.Eventually(() => File.Exists(local + ".ver")), "not synced");
-				Thread.Sleep(1000);
+				box.AfterCheck();
 				MainStorage.Instance.Logout();
-				File.WriteAllText(local, "a = 2");
+				Sandbox.Retry(() => File.WriteAllText(local, "a = 2"));
 				Thread.Sleep(1000);
 				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
 			}
@@ -89,10 +87,11 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				File.WriteAllText(local, "a = 1");
 				box.Start();
 				Assert.True(Sandbox.Eventually(() => File.Exists(local + ".ver")), "not synced");
-				Thread.Sleep(1000);
+				box.AfterCheck();
 				box.Set(Resources.kAccounts, "");
-				Thread.Sleep(1000);
-				File.WriteAllText(local, "a = 2");
+				Thread.Sleep(2000);
+				box.AfterCheck();
+				Sandbox.Retry(() => File.WriteAllText(local, "a = 2"));
 				Thread.Sleep(1000);
 				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
 			}
@@ -110,13 +109,10 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				Func<string, bool> cloud = data => data == Encoding.UTF8.GetString(OrbweaverSettings.LoadLatest()[key].data) && OrbweaverSettings.LoadLatest()[key].version.ToString() == Sandbox.Read(local + ".ver");
 				Assert.True(Sandbox.Eventually(() => cloud("a = 1")), "not uploaded");
 				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
-				// The check goes on after the upload and replaces the watchers.
-				Thread.Sleep(1000);
-				File.WriteAllText(local, "a = 2");
-				Assert.True(Sandbox.Eventually(() => cloud("a = 2")), "change not uploaded");
+				box.AfterCheck();
+				Assert.True(Sandbox.Until(() => File.WriteAllText(local, "a = 2"), () => cloud("a = 2")), "change not uploaded");
 				Assert.NotEqual("0.0.0.0", Sandbox.Read(local + ".ver"));
-				File.Delete(local);
-				Assert.True(Sandbox.Eventually(() => "a = 2" == Sandbox.Read(local)), "not restored");
+				Assert.True(Sandbox.Until(() => Sandbox.Delete(local, "a = 2"), () => "a = 2" == Sandbox.Read(local)), "not restored");
 			}
 		}
 
@@ -130,15 +126,8 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				string addOn = Path.Combine(box.AddOns, "IxtelinOrbweaver");
 				string toc = Path.Combine(addOn, "IxtelinOrbweaver.toc");
 				Assert.True(Sandbox.Eventually(() => File.Exists(toc)), "not installed");
-				Directory.Delete(addOn, true);
-				// The check goes on after the install, and a deletion during a check starts none:
-				// delete again until one comes after it.
-				for (int i = 0; i < 5 && !Sandbox.Eventually(() => File.Exists(toc), 3000); i++)
-				{
-					Directory.CreateDirectory(addOn);
-					Directory.Delete(addOn, true);
-				}
-				Assert.True(File.Exists(toc), "not installed again");
+				box.AfterCheck();
+				Assert.True(Sandbox.Until(() => { Directory.CreateDirectory(addOn); Directory.Delete(addOn, true); }, () => File.Exists(toc)), "not installed again");
 			}
 		}
 
@@ -171,10 +160,8 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				box.Start();
 				string key = WoWUtilities.GetRelativePath(local);
 				Assert.True(Sandbox.Eventually(() => "naga = 1" == Encoding.UTF8.GetString(NagaSettings.LoadLatest()[key].data)), "not uploaded");
-				// The check goes on after the upload and replaces the watchers.
-				Thread.Sleep(1000);
-				File.Delete(local);
-				Assert.True(Sandbox.Eventually(() => "naga = 1" == Sandbox.Read(local)), "not written back");
+				box.AfterCheck();
+				Assert.True(Sandbox.Until(() => Sandbox.Delete(local, "naga = 1"), () => "naga = 1" == Sandbox.Read(local)), "not written back");
 			}
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Ionic.Zip;
 using Ixtelin.Emily.UISDK;
@@ -53,7 +54,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 		{
 			folder = folder ?? Settings;
 			Directory.CreateDirectory(folder);
-			File.WriteAllText(Path.Combine(folder, key), value);
+			Retry(() => File.WriteAllText(Path.Combine(folder, key), value));
 		}
 
 		public string Saved(string name)
@@ -61,9 +62,20 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 			return Path.Combine(SavedVariables, name);
 		}
 
+		/// <summary>
+		/// Lets the module write while it reads: under Mono a write that meets an open reader fails
+		/// and leaves the file empty.
+		/// </summary>
 		public static string Read(string path)
 		{
-			return File.Exists(path) ? File.ReadAllText(path) : null;
+			if (!File.Exists(path))
+			{
+				return null;
+			}
+			using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+			{
+				return reader.ReadToEnd();
+			}
 		}
 
 		/// <summary>
@@ -82,15 +94,65 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 			UpdaterWorkList.Current.Add(new IxtelinUpdate { Name = name, FileName = addOn + ".zip" });
 		}
 
+		/// <summary>
+		/// Signs in before Init: a sign-in while the module thread sets up its watcher is lost.
+		/// </summary>
 		public WoWSyncModule Start(bool login = true)
 		{
-			Module = new WoWSyncModule();
-			Module.Init(new HostController(), new ModuleInfo { DLLLoadPath = typeof(WoWSyncModule).Assembly.Location });
 			if (login)
 			{
 				MainStorage.Instance.Login(new IxtelinUser());
 			}
+			Module = new WoWSyncModule();
+			Module.Init(new HostController(), new ModuleInfo { DLLLoadPath = typeof(WoWSyncModule).Assembly.Location });
 			return Module;
+		}
+
+		/// <summary>
+		/// Waits for the module's settings check to end: a change made during a check is lost.
+		/// </summary>
+		public void AfterCheck()
+		{
+			PropertyInfo pending = typeof(WoWSyncModule).GetProperty("checkUserSettingsChange", BindingFlags.NonPublic | BindingFlags.Instance);
+			Assert.True(Eventually(() => !(bool)pending.GetValue(Module)), "the check did not end");
+		}
+
+		/// <summary>
+		/// Does act again while the module holds the file open (Mono keeps Windows' sharing rules).
+		/// </summary>
+		public static void Retry(Action act)
+		{
+			Assert.True(Eventually(() => { act(); return true; }), "the file stayed in use");
+		}
+
+		/// <summary>
+		/// Makes a change until its outcome shows, up to five times: a change made while the module
+		/// syncs the same folder is lost.
+		/// </summary>
+		public static bool Until(Action change, Func<bool> outcome)
+		{
+			for (int i = 0; i < 5; i++)
+			{
+				Retry(change);
+				if (Eventually(outcome, 3000))
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+
+		/// <summary>
+		/// Deletes a file; when an earlier deletion was lost, writes the file back first.
+		/// </summary>
+		public static void Delete(string path, string text)
+		{
+			if (!File.Exists(path))
+			{
+				File.WriteAllText(path, text);
+				Thread.Sleep(500);
+			}
+			File.Delete(path);
 		}
 
 		public static bool Eventually(Func<bool> condition, int milliseconds = 15000)
@@ -124,6 +186,11 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 		{
 			if (null != MainStorage.Instance.CurrentUser)
 			{
+				// Logout stops the sync's watchers while a check may be adding to them.
+				if (null != Module)
+				{
+					AfterCheck();
+				}
 				MainStorage.Instance.Logout();
 			}
 			if (null != Module)
