@@ -55,6 +55,16 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 			}
 		}
 
+		/// <summary>
+		/// The sync has stopped watching: a change to the settings file leaves its version as it was.
+		/// </summary>
+		static void AssertAChangeIsNotSynced(string local)
+		{
+			Sandbox.Retry(() => File.WriteAllText(local, "a = 2"));
+			Thread.Sleep(1000);
+			Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
+		}
+
 		[Fact]
 		public void TheCheckWaitsForAllFourSettingsFilesAndLogoutStopsTheSync()
 		{
@@ -72,9 +82,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				Assert.True(Sandbox.Eventually(() => File.Exists(local + ".ver")), "not synced");
 				box.AfterCheck();
 				MainStorage.Instance.Logout();
-				Sandbox.Retry(() => File.WriteAllText(local, "a = 2"));
-				Thread.Sleep(1000);
-				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
+				AssertAChangeIsNotSynced(local);
 			}
 		}
 
@@ -91,9 +99,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				box.Set(Resources.kAccounts, "");
 				Thread.Sleep(2000);
 				box.AfterCheck();
-				Sandbox.Retry(() => File.WriteAllText(local, "a = 2"));
-				Thread.Sleep(1000);
-				Assert.Equal("0.0.0.0", Sandbox.Read(local + ".ver"));
+				AssertAChangeIsNotSynced(local);
 			}
 		}
 
