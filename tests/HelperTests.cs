@@ -27,6 +27,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				Assert.True(WoWUtilities.isWoWRunning);
 				box.Set(Resources.kWoWInstallationLocation, "");
 				Assert.False(WoWUtilities.isWoWInstalled);
+				Assert.False(WoWUtilities.isWoWRunning);
 				Assert.Equal("", WoWUtilities.GetWoWAddOnInstallPath());
 			}
 		}
@@ -109,6 +110,9 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 					Assert.True(storage.writeData());
 					Assert.Equal("a = 1", File.ReadAllText(local));
 					Assert.Equal("1.2.3.4", File.ReadAllText(local + ".ver"));
+					File.Delete(local);
+					Assert.True(storage.writeData());
+					Assert.Equal("a = 1", File.ReadAllText(local));
 				}
 				WoWSyncFileStorage failing = new WoWSyncFileStorage(WoWUtilities.GetRelativePath(box.Saved("b.lua")));
 				Assert.False(failing.writeData());
@@ -178,6 +182,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 				Assert.Equal("/k.lua", NagaSettings.LoadLatest()["k"].relativePath);
 				settings["k"] = null;
 				Assert.Empty(NagaSettings.LoadLatest().SettingData);
+				settings["missing"] = null;
 			}
 		}
 

@@ -172,6 +172,20 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 		}
 
 		[Fact]
+		public void NagaSettingsCreatedAfterSignInAreUploaded()
+		{
+			using (Sandbox box = new Sandbox())
+			{
+				NagaOn(box);
+				string local = box.Saved(Resources.kWoWNagaAddOnSettingsFilename);
+				box.Start();
+				string key = WoWUtilities.GetRelativePath(local);
+				box.AfterCheck();
+				Assert.True(Sandbox.Until(() => File.WriteAllText(local, "naga = 1"), () => "naga = 1" == Encoding.UTF8.GetString(NagaSettings.LoadLatest()[key].data)), "not uploaded");
+			}
+		}
+
+		[Fact]
 		public void TheNagaAddOnIsInstalledFromItsUpdate()
 		{
 			using (Sandbox box = new Sandbox())

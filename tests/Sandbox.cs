@@ -109,12 +109,14 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 		}
 
 		/// <summary>
-		/// Waits for the module's settings check to end: a change made during a check is lost.
+		/// Waits for the module's settings check to end: no check is pending and the settings
+		/// folder watcher, off during a check, is on again.
 		/// </summary>
 		public void AfterCheck()
 		{
 			PropertyInfo pending = typeof(WoWSyncModule).GetProperty("checkUserSettingsChange", BindingFlags.NonPublic | BindingFlags.Instance);
-			Assert.True(Eventually(() => !(bool)pending.GetValue(Module)), "the check did not end");
+			FieldInfo watcher = typeof(WoWSyncModule).GetField("userSettingsWatcher", BindingFlags.NonPublic | BindingFlags.Instance);
+			Assert.True(Eventually(() => !(bool)pending.GetValue(Module) && ((FileSystemWatcher)watcher.GetValue(Module)).EnableRaisingEvents), "the check did not end");
 		}
 
 		/// <summary>

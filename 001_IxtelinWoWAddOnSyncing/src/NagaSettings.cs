@@ -52,7 +52,7 @@ namespace Ixtelin.WoWAddOnSyncing
                 // Else if value is not null, then assume save data see. 
                 if (value == null)
                 {
-                    if (this.SettingData[keyValue]!=null)
+                    if (this.SettingData.ContainsKey(keyValue) && this.SettingData[keyValue]!=null)
                     {
                         this.SettingData.Remove(keyValue);
 

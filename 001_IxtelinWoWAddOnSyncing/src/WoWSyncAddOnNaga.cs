@@ -159,6 +159,7 @@ namespace Ixtelin.WoWAddOnSyncing
         // ---------------------------------------------------------------
         private void _startWatching()
         {
+            lock (settingsLock)
             foreach (var watcher in userSettingsWatcherList)
             {
                 watcher.EnableRaisingEvents = userSettingsWatcherEnabled;
@@ -175,6 +176,7 @@ namespace Ixtelin.WoWAddOnSyncing
         // ---------------------------------------------------------------
         private void _stopWatching()
         {
+            lock (settingsLock)
             foreach (var watcher in userSettingsWatcherList)
             {
                 watcher.EnableRaisingEvents = false;
@@ -227,7 +229,11 @@ namespace Ixtelin.WoWAddOnSyncing
         // ---------------------------------------------------------------
         public void checkForUpdatedSettings()
 		{
-            SetupAccountWatching();
+            lock (settingsLock)
+            {
+                SetupAccountWatching();
+                _startWatching();
+            }
 		}
 
         // ---------------------------------------------------------------
@@ -423,7 +429,7 @@ namespace Ixtelin.WoWAddOnSyncing
                 try
                 {
 					_logger.Debug("{0}: Reading [{1}]", System.Reflection.MethodBase.GetCurrentMethod().Name, srcPath);
-					ZipFile zip = ZipFile.Read(srcPath);
+					using (ZipFile zip = ZipFile.Read(srcPath))
 					if (String.IsNullOrWhiteSpace(updateInfo.CompressedLaunchApp))
 					{
 						_logger.Debug("{0}: Extracting to [{1}]", System.Reflection.MethodBase.GetCurrentMethod().Name, dstPath);
@@ -456,11 +462,13 @@ namespace Ixtelin.WoWAddOnSyncing
 						startInfo.UseShellExecute = false;
 						startInfo.WorkingDirectory = tempPath;
 
-						Process launchedProcess = Process.Start(startInfo);
-						_logger.Debug("{0}: Installer successfully launched", System.Reflection.MethodBase.GetCurrentMethod().Name);
-						_logger.Debug("{0}: Waiting for installer to complete", System.Reflection.MethodBase.GetCurrentMethod().Name);
-						launchedProcess.WaitForExit();
-						_logger.Debug("{0}: Installer completed with exit code: [{1}]", System.Reflection.MethodBase.GetCurrentMethod().Name, launchedProcess.ExitCode);
+						using (Process launchedProcess = Process.Start(startInfo))
+						{
+							_logger.Debug("{0}: Installer successfully launched", System.Reflection.MethodBase.GetCurrentMethod().Name);
+							_logger.Debug("{0}: Waiting for installer to complete", System.Reflection.MethodBase.GetCurrentMethod().Name);
+							launchedProcess.WaitForExit();
+							_logger.Debug("{0}: Installer completed with exit code: [{1}]", System.Reflection.MethodBase.GetCurrentMethod().Name, launchedProcess.ExitCode);
+						}
 					}
 			        result = true;
                 }

@@ -169,6 +169,7 @@ namespace Ixtelin.WoWAddOnSyncing
         private void _startWatching()
         {
             _logger.Debug("{0}", MethodBase.GetCurrentMethod().Name);
+            lock (settingsLock)
             foreach(FileSystemWatcher watcher in userSettingsWatcherList)
             {
                 _logger.Debug("{0}: path [{1}] -> [{2}]", MethodBase.GetCurrentMethod().Name, watcher.Path, userSettingsWatcherEnabled);
@@ -186,6 +187,7 @@ namespace Ixtelin.WoWAddOnSyncing
         private void _stopWatching()
         {
             _logger.Debug("{0}", MethodBase.GetCurrentMethod().Name);
+            lock (settingsLock)
             foreach (FileSystemWatcher watcher in userSettingsWatcherList)
             {
                 _logger.Debug("{0}: path [{1}] -> [{2}]", MethodBase.GetCurrentMethod().Name, watcher.Path, false);
@@ -231,6 +233,7 @@ namespace Ixtelin.WoWAddOnSyncing
 
         public void checkForUpdatedSettings()
         {
+            lock (settingsLock)
             this.SetupAccountWatching();
         }
 
@@ -670,7 +673,7 @@ namespace Ixtelin.WoWAddOnSyncing
                     {
                         _logger.Debug("{0}: Reading [{1}]", MethodBase.GetCurrentMethod().Name, srcPath);
 
-                        ZipFile zf = ZipFile.Read(srcPath);
+                        using (ZipFile zf = ZipFile.Read(srcPath))
                         if (string.IsNullOrWhiteSpace(updateInfo.CompressedLaunchApp))
                         {
                             _logger.Debug("{0}: Extracting to [{1}]", MethodBase.GetCurrentMethod().Name, dstPath);
@@ -706,11 +709,13 @@ namespace Ixtelin.WoWAddOnSyncing
                             startInfo.UseShellExecute = false;
                             startInfo.WorkingDirectory = updaterPath;
 
-                            Process myProcess = Process.Start(startInfo);
-                            _logger.Debug("{0}: Installer successfully launched", MethodBase.GetCurrentMethod().Name);
-                            _logger.Debug("{0}: Waiting for installer to complete", MethodBase.GetCurrentMethod().Name);
-                            myProcess.WaitForExit();
-                            _logger.Debug("{0}: Installer completed with exit code: [{1}]", MethodBase.GetCurrentMethod().Name, myProcess.ExitCode);
+                            using (Process myProcess = Process.Start(startInfo))
+                            {
+                                _logger.Debug("{0}: Installer successfully launched", MethodBase.GetCurrentMethod().Name);
+                                _logger.Debug("{0}: Waiting for installer to complete", MethodBase.GetCurrentMethod().Name);
+                                myProcess.WaitForExit();
+                                _logger.Debug("{0}: Installer completed with exit code: [{1}]", MethodBase.GetCurrentMethod().Name, myProcess.ExitCode);
+                            }
 
                         }
                         bUpdateDone = true;

@@ -265,9 +265,8 @@ namespace Ixtelin.WoWAddOnSyncing
 					try
 					{
 						gzip.CopyTo(tempDecompressed);
-						// FileMode.Open throws when the file does not exist, which sends control
-						// to the plain-write fallback below.
-						settingsFile = new FileStream(fullPath, FileMode.Open);
+						// OpenOrCreate, so a missing settings file is written decompressed too.
+						settingsFile = new FileStream(fullPath, FileMode.OpenOrCreate);
 						if (!tempDecompressed.Equals(settingsFile))
 						{
 							settingsFile.Close();

@@ -136,10 +136,11 @@ namespace Ixtelin.WoWAddOnSyncing
 				}
 
 				// Before the first settings check there is no sync object; DoCheckUserSettings
-				// passes activeDevice to it once created.
-				if (null != orbweaverSync)
+				// passes activeDevice to it once created. Read once, as a logout may drop it.
+				WoWSyncAddOnOrbweaver sync = orbweaverSync;
+				if (null != sync)
 				{
-					orbweaverSync.SetActiveDevice(WoWSyncModule.activeDevice);
+					sync.SetActiveDevice(WoWSyncModule.activeDevice);
 				}
 			}
 			_logger.Debug("{0}: activeDevice [{1}]", System.Reflection.MethodBase.GetCurrentMethod().Name, WoWSyncModule.activeDevice);
@@ -235,6 +236,25 @@ namespace Ixtelin.WoWAddOnSyncing
 					MainStorage.Instance.LoginComplete -= new LoginComplete(EmilyLoginHandler);
 					MainStorage.Instance.LogoutBegin -= new LogoutBegin(EmilyLogoutBegin);
 					MainStorage.Instance.LogoutComplete -= new LogoutComplete(EmilyLogoutComplete);
+
+					// No watcher raises events after Shutdown; the next Init sets them up again.
+					if (null != userSettingsWatcher)
+					{
+						userSettingsWatcher.Dispose();
+					}
+					if (null != addOnsFolderWatcher)
+					{
+						addOnsFolderWatcher.Dispose();
+						addOnsFolderWatcher = null;
+					}
+					if (null != orbweaverSync)
+					{
+						orbweaverSync.stopWatching();
+					}
+					if (null != nagaSync)
+					{
+						nagaSync.stopWatching();
+					}
 				}
 			}
 			catch ( Exception e )
@@ -303,6 +323,9 @@ namespace Ixtelin.WoWAddOnSyncing
 		/// </summary>
 		private void DoCheckUserSettings()
 		{
+			// Cleared before the check, so a request made during it runs another check, and a
+			// failing check is not retried until the next change event.
+			checkUserSettingsChange = false;
 			try
 			{
 				bool userWantsToManageWoWAddOn = false;
@@ -393,12 +416,6 @@ namespace Ixtelin.WoWAddOnSyncing
 			catch ( Exception e )
 			{
 				_logger.Debug("{0}: {1}", System.Reflection.MethodBase.GetCurrentMethod().Name, e);
-			}
-			finally
-			{
-				// Cleared even after an exception, so a failing check is not retried until the
-				// next change event.
-				checkUserSettingsChange = false;
 			}
 		}
 

@@ -43,8 +43,9 @@ namespace Ixtelin.WoWAddOnSyncing
 		}
 
 		/// <summary>
-		/// Matches any running process whose executable path contains the install path. Processes
-		/// whose module cannot be read keep the "&lt;unknown&gt;" name and never match.
+		/// Matches any running process whose executable path contains the install path; with no
+		/// install path nothing matches. Processes whose module cannot be read keep the
+		/// "&lt;unknown&gt;" name and never match.
 		/// </summary>
 		public static bool isWoWRunning
 		{
@@ -67,13 +68,14 @@ namespace Ixtelin.WoWAddOnSyncing
 						}
 						catch ( Exception e )
 						{
-							MessageBox.Show( string.Format( "{0} is running in 64-bit mode.\n\n{1}", theprocess.ProcessName, e ) );
+							_logger.Debug("{0}: {1}: {2}", System.Reflection.MethodBase.GetCurrentMethod().Name, theprocess.ProcessName, e);
 						}
 
-						if ( filename.Contains( wowPath ) )
+						if ( "" != wowPath && filename.Contains( wowPath ) )
 						{
 							result = true;
 						}
+						theprocess.Dispose();
 					}
 				}
 				catch ( Exception e )
