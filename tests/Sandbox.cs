@@ -188,7 +188,7 @@ namespace Ixtelin.WoWAddOnSyncing.Tests
 		{
 			if (null != MainStorage.Instance.CurrentUser)
 			{
-				// Logout stops the sync's watchers while a check may be adding to them.
+				// A check still running at logout could start a sync again after it.
 				if (null != Module)
 				{
 					AfterCheck();
